@@ -1,0 +1,85 @@
+using System;
+using System.Collections.Generic;
+using log4net;
+using PELDEBEX.ServerCluster.Client;
+using PELDEBEX.ServerCluster.Common;
+using PELDEBEX.ServerCluster.Entity;
+using PELDEBEX.ServerCluster.Application;
+using PELDEBEX.ServerCluster.Database;
+
+namespace PELDEBEX.ServerCluster.Project
+{
+    [Serializable]
+    public class MoveParticipantFromProject : IRun
+    {
+        private readonly Guid m_projectId;
+        private readonly ProjectParticipant m_projectParticipant;
+        private readonly EntityRelation m_newRelation;
+        private Entity.Project m_project;
+
+        public MoveParticipantFromProject() { }
+
+        public MoveParticipantFromProject(Guid projectId, ProjectParticipant projectParticipant, EntityRelation newRelation)
+        {
+            m_projectId = projectId;
+            m_projectParticipant = projectParticipant;
+            m_newRelation = newRelation;
+        }
+
+        /// <summary>
+        /// Removes the participant from the project, notifies, then inserts the new entity relation
+        /// in the same transaction.
+        /// </summary>
+        public object run()
+        {
+            using (var ctx = Access.NewAccess("PELDEBEXAdminTools"))
+            {
+                try
+                {
+                    ctx.BeginTransaction();
+
+                    // If this read fails m_project stays null and the catch's OwnerId access
+                    // throws out of run.
+                    m_project = EntityDao<Entity.Project>.Read(ctx, m_projectId);
+                    ProjectParticipantOps.RemoveParticipant(ctx, m_projectParticipant);
+
+                    var projectParticipants = ProjectParticipantOps.ReadProjectParticipants(ctx, m_project.Id);
+                    var projectClientRecord = new ProjectClientRecord(m_project, ProjectMessageType.RemoveParticipant, projectParticipants, 
+                                                                      new List<ProjectParticipant>{m_projectParticipant});
+
+                    var users = new List<Guid>();
+                    users.Add(m_project.OwnerId);
+
+                    if (m_project.ShareParticipants || m_project.AllowManageParticipants)
+                    {
+                        var sharedToUsers = ProjectSharingOps.GetProjectSharedToUsers(ctx, m_project.Id);
+                        users.AddRange(sharedToUsers);
+                    }
+
+                    // Sent before the relation insert and the commit, so a failing insert still
+                    // leaves the removal already announced.
+                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
+
+                    //Insert new
+                    EntityDao<EntityRelation>.Insert(ctx, m_newRelation);
+
+                    ctx.CommitTransaction();
+
+                    return new RunReturnObject.RunReturnObj(true, "Project participant was moved successfully.");
+                }
+                catch (Exception e)
+                {
+                    ctx.RollbackTransaction();
+                    m_logger.Error("Failed to move project to entity!", e);
+
+                    var projectClientRecord = new ProjectClientRecord(m_project, ProjectMessageType.RemoveParticipant, new List<ProjectParticipant> { m_projectParticipant });
+                    ProjectCommon.SendProjectMessage(projectClientRecord, m_project.OwnerId, "Failed to remove Project participants!");
+
+                    return new RunReturnObject.RunReturnObj(false, "");
+                }
+            }
+        }
+
+        private static readonly ILog m_logger = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
+    }
+}
