@@ -32,6 +32,9 @@ namespace PELDEBEX.ServerCluster.Project
         /// </summary>
         public object run()
         {
+            var start = DateTime.UtcNow;
+            m_logger.DebugFormat("start MoveParticipantFromProject at {0}", start);
+
             using (var ctx = Access.NewAccess("PELDEBEXAdminTools"))
             {
                 try
@@ -41,9 +44,11 @@ namespace PELDEBEX.ServerCluster.Project
                     // If this read fails m_project stays null and the catch's OwnerId access
                     // throws out of run.
                     m_project = EntityDao<Entity.Project>.Read(ctx, m_projectId);
+                    // Read before removal so the message holds the list as it was, next to the
+                    // removed one.
+                    var projectParticipants = ProjectParticipantOps.ReadProjectParticipants(ctx, m_project.Id);
                     ProjectParticipantOps.RemoveParticipant(ctx, m_projectParticipant);
 
-                    var projectParticipants = ProjectParticipantOps.ReadProjectParticipants(ctx, m_project.Id);
                     var projectClientRecord = new ProjectClientRecord(m_project, ProjectMessageType.RemoveParticipant, projectParticipants, 
                                                                       new List<ProjectParticipant>{m_projectParticipant});
 
@@ -65,7 +70,12 @@ namespace PELDEBEX.ServerCluster.Project
 
                     ctx.CommitTransaction();
 
-                    return new RunReturnObject.RunReturnObj(true, "Project participant was moved successfully.");
+                    var result = new RunReturnObject.RunReturnObj(true, "Project participant was moved successfully.");
+
+                    var end = DateTime.UtcNow;
+                    m_logger.DebugFormat("End MoveParticipantFromProject at {0}, use {1} million seconds", end, (end - start).TotalMilliseconds);
+
+                    return result;
                 }
                 catch (Exception e)
                 {

@@ -37,6 +37,14 @@ namespace PELDEBEX.ServerCluster.Project
                 try
                 {
                     ctx.BeginTransaction();
+                    // Stores the given owner where it differs from the stored one.
+                    var storedProject = EntityDao<Entity.Project>.Read(ctx, Project.Id);
+                    if (storedProject.OwnerId != Project.OwnerId)
+                    {
+                        storedProject.OwnerId = Project.OwnerId;
+                        Entity.ProjectOps.Update(ctx, storedProject);
+                    }
+
                     ProjectParticipantOps.RemoveParticipant(ctx, OldProjectParticipant);
                     ProjectParticipantOps.InsertParticipant(ctx, NewProjectParticipant);
 

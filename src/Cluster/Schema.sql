@@ -1,0 +1,10 @@
+CREATE TABLE IF NOT EXISTS Project (Id TEXT PRIMARY KEY, Name TEXT, TicketId TEXT, OwnerId TEXT, ShareParticipants INTEGER, AllowManageParticipants INTEGER);
+CREATE TABLE IF NOT EXISTS ProjectParticipant (ProjectId TEXT, ParticipantEntity TEXT, SendNotification INTEGER, PRIMARY KEY (ProjectId, ParticipantEntity));
+CREATE TABLE IF NOT EXISTS ProjectShare (ProjectId TEXT, UserId TEXT, PRIMARY KEY (ProjectId, UserId));
+CREATE TABLE IF NOT EXISTS Entity (Id TEXT PRIMARY KEY, Name TEXT);
+CREATE TABLE IF NOT EXISTS EntityRelation (Id TEXT PRIMARY KEY, ParentId TEXT, ChildId TEXT);
+CREATE TABLE IF NOT EXISTS EntityGroupRelation (GroupId TEXT, OwnerId TEXT, OwnerType TEXT);
+CREATE TABLE IF NOT EXISTS Observer (ObserverId TEXT, GroupId TEXT, LastReadRecordTime TEXT, PRIMARY KEY (ObserverId, GroupId));
+CREATE TABLE IF NOT EXISTS User (Id TEXT PRIMARY KEY, FirstName TEXT, LastName TEXT);
+CREATE TABLE IF NOT EXISTS EmailAddress (EntityId TEXT, Address TEXT, IsDefault INTEGER);
+CREATE TABLE IF NOT EXISTS EventLog (Type TEXT, Action TEXT, UserId TEXT, UserName TEXT, ActionKey TEXT, EntityKey TEXT, EntityName TEXT);
