@@ -63,9 +63,8 @@ namespace PELDEBEX.ServerCluster.Project
 
                         var co_owners = ProjectSharingOps.GetProjectSharedToUsers(ctx, Project.Project.Id);
                         var users = new System.Collections.Generic.List<Guid>();
-                        // Only shared users are told here, not the owner, unlike the other
-                        // handlers.
                         users.AddRange(co_owners);
+                        users.Add(Project.Project.OwnerId);
 
                         ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
                     }

@@ -58,23 +58,19 @@ namespace PELDEBEX.ServerCluster.Project
                     var entityGroupIds = Client.ProjectOps.ReadBusinessEntityGroups(ctx, Project.Id)
                                                         .ToDictionary(s => s.Id, s => s);
 
-                    bool isInserted = false;
+                    var sharedToUsers = ProjectSharingOps.GetProjectSharedToUsers(ctx, Project.Id);
+                    users.AddRange(sharedToUsers);
+
                     foreach (var customGroup in entityGroupIds.Keys)
                     {
-                        // Shared users are read again for every group, so with N groups they
-                        // appear N times in the recipient list; with no groups they are not told
-                        // at all.
-                        var sharedToUsers = ProjectSharingOps.GetProjectSharedToUsers(ctx, Project.Id);
-                        users.AddRange(sharedToUsers);
-
+                        bool isInserted = false;
                         var observerIds = ObserverOps.ReadObserverIdsFromGroup(ctx, customGroup);
                         foreach (var observerId in observerIds)
                         {
                             users.Add(observerId);
                             ObserverOps.UpdateLastReadRecordTime(ctx, new Observer(observerId, customGroup));
 
-                            // Only the first group with at least one observer gets the relation
-                            // row; later groups are skipped by this flag.
+                            // Each group with at least one observer gets one relation row.
                             if (!isInserted)
                             {
                                 new EntityGroupRelation(customGroup, Project.Id, OwnerType.Project).Insert(ctx);

@@ -60,9 +60,7 @@ namespace PELDEBEX.ServerCluster.Project
                     ctx.RollbackTransaction();
                     m_logger.Error("Failed to remove Project participants!", e);
 
-                    // Reports the failure with the InsertParticipant message type, as the shown
-                    // code does.
-                    var projectClientRecord = new ProjectClientRecord(Project, ProjectMessageType.InsertParticipant, ProjectParticipants);
+                    var projectClientRecord = new ProjectClientRecord(Project, ProjectMessageType.RemoveParticipant, ProjectParticipants);
                     ProjectCommon.SendProjectMessage(projectClientRecord, Project.OwnerId, "Failed to remove Project participants!");
 
                     return new RunReturnObj(false, "");

@@ -41,10 +41,6 @@ namespace PELDEBEX.ServerCluster.Project
                         return null;
 
                     Client.ProjectOps.Update(ctx, Project);
-                    // Commit comes before the reads, notification and event logging, so those
-                    // event-log inserts run after the commit and a later failure here rolls back
-                    // only them.
-                    ctx.CommitTransaction();
 
                     var participants = ProjectParticipantOps.ReadProjectParticipants(ctx, Project.Project.Id);
                     var projectClientRecord = new ProjectClientRecord(Project.Project, ProjectMessageType.UpdateProject, participants);
@@ -68,15 +64,18 @@ namespace PELDEBEX.ServerCluster.Project
                             ownerName, "Action.Shared", "Entity." + EntityType.Project, Project.Project.Name);
                         StandardOps<EventLog>.Insert(ctx, eventLog);
                     }
-                    
+
+                    // Committed last, so a later failure rolls back the update with its event-log
+                    // rows.
+                    ctx.CommitTransaction();
                     return new RunReturnObj(true, "Project was updated successfully.");
                 }
                 catch (Exception e)
                 {
                     ctx.RollbackTransaction();
 
-                    m_logger.Error("Failed to insert Project!", e);
-                    var projectClientRecord = new ProjectClientRecord(Project.Project, ProjectMessageType.InsertProject, null);
+                    m_logger.Error("Failed to update Project!", e);
+                    var projectClientRecord = new ProjectClientRecord(Project.Project, ProjectMessageType.UpdateProject, null);
                     ProjectCommon.SendProjectMessage(projectClientRecord, Project.Project.OwnerId, "Failed to update Project!");
 
                     return new RunReturnObj(false, "");

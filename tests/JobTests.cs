@@ -33,7 +33,9 @@ namespace PELDEBEX.ServerCluster.Project.Tests
 
             Assert.Equal(new[] { "Bridge" }, Column<string>("SELECT Name FROM Project WHERE Id = @p0", project.Id));
             Assert.Equal(new[] { EntityA }, Column<Guid>("SELECT ParentId FROM EntityRelation WHERE ChildId = @p0", project.Id));
-            Assert.Equal("InsertProject", Type(Messages(MsgQueue).Single()));
+            var message = Messages(MsgQueue).Single();
+            Assert.Equal("InsertProject", Type(message));
+            Assert.Equal(new[] { Owner }, To(message));
         }
 
         [Fact]
@@ -94,12 +96,12 @@ namespace PELDEBEX.ServerCluster.Project.Tests
         }
 
         [Fact]
-        public void MoveProjectSwapsParticipantsStoresOwnerAndLinksObservedGroups()
+        public void MoveProjectSwapsParticipantsStoresOwnerAndLinksEachObservedGroup()
         {
             var project = NewProject("T-1", false, EntityA);
-            Guid group = Guid.NewGuid(), observer = Guid.NewGuid(), newOwner = Guid.NewGuid();
-            Sql("INSERT INTO EntityGroupRelation VALUES (@p0, @p1, 'Entity')", group, EntityA);
-            Sql("INSERT INTO Observer (ObserverId, GroupId) VALUES (@p0, @p1)", observer, group);
+            Guid group = Guid.NewGuid(), group2 = Guid.NewGuid(), unobserved = Guid.NewGuid(), observer = Guid.NewGuid(), newOwner = Guid.NewGuid();
+            Sql("INSERT INTO EntityGroupRelation VALUES (@p0, @p3, 'Entity'), (@p1, @p3, 'Entity'), (@p2, @p3, 'Entity')", group, group2, unobserved, EntityA);
+            Sql("INSERT INTO Observer (ObserverId, GroupId) VALUES (@p0, @p1), (@p0, @p2)", observer, group, group2);
             Request.InsertParticipant(project, new List<ProjectParticipant> { Participant(project.Id, EntityA) });
 
             project.OwnerId = newOwner;
@@ -107,11 +109,11 @@ namespace PELDEBEX.ServerCluster.Project.Tests
 
             Assert.Equal(new[] { EntityB }, Participants(project.Id));
             Assert.Equal(new[] { newOwner }, Column<Guid>("SELECT OwnerId FROM Project WHERE Id = @p0", project.Id));
-            Assert.Equal(new[] { group }, Column<Guid>("SELECT GroupId FROM EntityGroupRelation WHERE OwnerId = @p0 AND OwnerType = 'Project'", project.Id));
-            Assert.NotNull(Column<string>("SELECT LastReadRecordTime FROM Observer").Single());
+            Assert.Equal(new[] { group, group2 }.OrderBy(g => g), Column<Guid>("SELECT GroupId FROM EntityGroupRelation WHERE OwnerId = @p0 AND OwnerType = 'Project'", project.Id).OrderBy(g => g));
+            Assert.All(Column<string>("SELECT LastReadRecordTime FROM Observer"), Assert.NotNull);
             var message = Messages(MsgQueue).Last();
             Assert.Equal("MoveProject", Type(message));
-            Assert.Contains(observer, To(message));
+            Assert.Equal(new[] { newOwner, SharedUser, observer, observer }, To(message));
         }
 
         [Fact]
