@@ -3,6 +3,7 @@
 // and its body, fields included), named so that sorting the names keeps the order of sending.
 using System;
 using System.IO;
+using System.Text.Encodings.Web;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using System.Threading;
@@ -15,6 +16,7 @@ namespace PELDEBEX.ServerCluster.Stubs
         {
             IncludeFields = true,
             WriteIndented = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping,
             Converters = { new JsonStringEnumConverter() }
         };
         private static long m_sequence;
