@@ -131,7 +131,9 @@ namespace PELDEBEX.ServerCluster.Project.Tests
             Request.MoveParticipantFromProject(project.Id, Participant(project.Id, EntityA), oldRelation);
             Assert.Empty(Participants(project.Id));
             Assert.Equal(new[] { folder }, Column<Guid>("SELECT ParentId FROM EntityRelation WHERE ChildId = @p0", EntityA));
-            Assert.Equal(new[] { "InsertParticipant", "RemoveParticipant" }, Messages(MsgQueue).Select(Type));
+            var messages = Messages(MsgQueue);
+            Assert.Equal(new[] { "InsertParticipant", "RemoveParticipant" }, messages.Select(Type));
+            Assert.Equal(EntityA, messages[1].GetProperty("Record").GetProperty("ProjectParticipants")[0].GetProperty("ParticipantEntity").GetGuid());
         }
 
         [Fact]

@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using PELDEBEX.ServerCluster.Client;
 using PELDEBEX.ServerCluster.Common;
+using PELDEBEX.ServerCluster.Database;
 using PELDEBEX.ServerCluster.Entity;
 using PELDEBEX.ServerCluster.Project.RunReturnObject;
 using Xunit;
@@ -11,6 +13,75 @@ namespace PELDEBEX.ServerCluster.Project.Tests
     /// <summary>The rules and error paths that the jobs rest on.</summary>
     public class RuleTests : Cluster
     {
+        [Fact]
+        public void InsertProjectRefusesADuplicateTicketIdAndTellsTheOwner()
+        {
+            NewProject("T-1");
+            var second = new InsertProject(new ProjectLong { Project = new Entity.Project { TicketId = "T-1", OwnerId = Owner }, BusinessEntities = new List<EntityBase>() });
+
+            var result = (RunReturnObj)second.run();
+
+            Assert.False(result.Success);
+            Assert.Single(Column<Guid>("SELECT Id FROM Project"));
+            var failure = Messages(MsgQueue).Single();
+            Assert.Equal(new[] { Owner }, To(failure));
+            Assert.Equal("Duplicated Project Ticket Id!", failure.GetProperty("Record").GetProperty("ExceptionMessage").GetString());
+        }
+
+        [Fact]
+        public void UpdateProjectWithUnknownTicketIdChangesAndSendsNothing()
+        {
+            var project = NewProject("T-1");
+            project.TicketId = "T-2";
+            project.Name = "Tunnel";
+
+            Request.UpdateProject(new ProjectLong { Project = project, BusinessEntities = new List<EntityBase>() });
+
+            Assert.Equal(new[] { "Bridge" }, Column<string>("SELECT Name FROM Project"));
+            Assert.Empty(Messages(MsgQueue));
+        }
+
+        [Fact]
+        public void InsertParticipantTakesTheShareFlagsFromTheStoredProject()
+        {
+            var project = NewProject("T-1", true);
+            project.ShareParticipants = false;
+
+            Request.InsertParticipant(project, new List<ProjectParticipant> { Participant(project.Id, EntityA) });
+
+            Assert.Equal(new[] { Owner, SharedUser }, To(Messages(MsgQueue).Single()));
+        }
+
+        [Fact]
+        public void MoveParticipantAlreadyInTheDestinationRollsBack()
+        {
+            var source = NewProject("T-1");
+            var destination = NewProject("T-2");
+            Request.InsertParticipant(source, new List<ProjectParticipant> { Participant(source.Id, EntityA) });
+            Request.InsertParticipant(destination, new List<ProjectParticipant> { Participant(destination.Id, EntityA) });
+
+            Request.MoveParticipant(source, destination, new List<ProjectParticipant> { Participant(source.Id, EntityA) });
+
+            Assert.Equal(new[] { EntityA }, Participants(source.Id));
+            Assert.Equal("Failed to move Project participants!", Messages(MsgQueue).Last().GetProperty("Record").GetProperty("ExceptionMessage").GetString());
+        }
+
+        [Fact]
+        public void SendEmailToParticipantsSkipsSilentOrAddresslessOnesAndMailsEachAddressOnce()
+        {
+            Guid silent = Guid.NewGuid(), addressless = Guid.NewGuid(), sameAddress = Guid.NewGuid();
+            Sql("INSERT INTO EmailAddress VALUES (@p0, 'silent@example.test', 1), (@p1, 'acme@example.test', 1), (@p2, 'old@example.test', 0)", silent, sameAddress, addressless);
+            var project = new Entity.Project { Name = "Bridge" };
+            var participants = new[] { Participant(project.Id, EntityA), Participant(project.Id, silent, false), Participant(project.Id, addressless), Participant(project.Id, sameAddress) };
+
+            using (var access = Access.NewAccess("PELDEBEXAdminTools"))
+                ProjectCommon.SendEmailToParticipants(access, participants, ProjectMessageType.RemoveParticipant, project, new List<ProjectParticipant> { Participant(project.Id, EntityB) });
+
+            var mail = Messages(EmailQueue).Single().GetProperty("MailMsg");
+            Assert.Equal("acme@example.test", mail.GetProperty("ToEmail").GetString());
+            Assert.Equal("Participant 'Bolt' has been removed from project 'Bridge'.", mail.GetProperty("Subject").GetString());
+        }
+
         [Fact]
         public void UpdateProjectWithUnknownOwnerRollsBackAndTellsTheUpdateFailed()
         {
