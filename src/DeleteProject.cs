@@ -35,11 +35,12 @@ namespace PELDEBEX.ServerCluster.Project
         {
             using (var ctx = Access.NewAccess("PELDEBEXAdminTools"))
             {
+                Entity.Project project = null;
                 try
                 {
                     ctx.BeginTransaction();
                     var projectParticipants = ProjectParticipantOps.ReadProjectParticipants(ctx, ProjectId);
-                    var project = EntityDao<Entity.Project>.Read(ctx, ProjectId);
+                    project = EntityDao<Entity.Project>.Read(ctx, ProjectId);
                     var businessEntities = Client.ProjectOps.ReadBusinessRelations(ctx, ProjectId).ToList<EntityBase>();
 
                     var sharedToUsers = ProjectSharingOps.GetProjectSharedToUsers(ctx, ProjectId);
@@ -52,11 +53,9 @@ namespace PELDEBEX.ServerCluster.Project
                     Client.ProjectOps.Delete(ctx, ProjectId, UserId);
 
                     var projectClientRecord = new ProjectClientRecord(project, ProjectMessageType.DeleteProject, projectParticipants, businessEntities);
-                    // The message goes out before the shares are removed and before commit, so
-                    // recipients may hear of a deletion that later rolls back.
-                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
 
                     ProjectSharingOps.RemoveAllShare(ctx, project.Id);
+                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
                     ctx.CommitTransaction();
 
                     return new RunReturnObj(true, "Project was deleted successfully.");
@@ -66,9 +65,9 @@ namespace PELDEBEX.ServerCluster.Project
                     ctx.RollbackTransaction();
                     m_logger.Error("Failed to delete Project!", e);
 
-                    // Only the id is known here, so OwnerId is the default Guid and the failure
-                    // message has no real owner to reach.
-                    Entity.Project project = new Entity.Project
+                    // Where the project was not read only the id is known, and the failure message
+                    // has no owner to reach.
+                    project ??= new Entity.Project
                     {
                         Id = ProjectId
                     };

@@ -27,7 +27,7 @@ namespace PELDEBEX.ServerCluster.Project
         }
 
         /// <summary>
-        /// Adds the participant to the project, notifies, then deletes the old entity relation, all
+        /// Adds the participant to the project, deletes the old entity relation, then notifies, all
         /// in one transaction.
         /// </summary>
         public object run()
@@ -40,8 +40,8 @@ namespace PELDEBEX.ServerCluster.Project
                 try
                 {
                     ctx.BeginTransaction();
-                    // Kept in a field so the catch can name the project; if this read itself fails
-                    // m_project stays null and the catch's OwnerId access throws.
+                    // Kept in a field so the catch can name the project; if this read fails the catch
+                    // names it by its id alone.
                     m_project = EntityDao<Entity.Project>.Read(ctx, m_projectId);
                     ProjectParticipantOps.InsertParticipant(ctx, m_projectParticipant);
 
@@ -58,12 +58,10 @@ namespace PELDEBEX.ServerCluster.Project
                         users.AddRange(sharedToUsers);
                     }
 
-                    // Notification is sent before the old relation is deleted and before commit,
-                    // so it can announce a move that then rolls back.
-                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
-
                     //Delete old
                     EntityDao<EntityRelation>.Delete(ctx, m_oldRelation);
+
+                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
 
                     ctx.CommitTransaction();
 
@@ -78,6 +76,7 @@ namespace PELDEBEX.ServerCluster.Project
                 {
                     ctx.RollbackTransaction();
                     m_logger.Error("Failed to move entity to Project!", e);
+                    m_project ??= new Entity.Project { Id = m_projectId };
 
                     var projectClientRecord = new ProjectClientRecord(m_project, ProjectMessageType.InsertParticipant, new List<ProjectParticipant> { m_projectParticipant });
                     ProjectCommon.SendProjectMessage(projectClientRecord, m_project.OwnerId, "Failed to insert Project participants!");

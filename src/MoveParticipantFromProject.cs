@@ -27,7 +27,7 @@ namespace PELDEBEX.ServerCluster.Project
         }
 
         /// <summary>
-        /// Removes the participant from the project, notifies, then inserts the new entity relation
+        /// Removes the participant from the project, inserts the new entity relation, then notifies
         /// in the same transaction.
         /// </summary>
         public object run()
@@ -41,8 +41,7 @@ namespace PELDEBEX.ServerCluster.Project
                 {
                     ctx.BeginTransaction();
 
-                    // If this read fails m_project stays null and the catch's OwnerId access
-                    // throws out of run.
+                    // If this read fails the catch names the project by its id alone.
                     m_project = EntityDao<Entity.Project>.Read(ctx, m_projectId);
                     // Read before removal so the message holds the list as it was, next to the
                     // removed one.
@@ -61,12 +60,10 @@ namespace PELDEBEX.ServerCluster.Project
                         users.AddRange(sharedToUsers);
                     }
 
-                    // Sent before the relation insert and the commit, so a failing insert still
-                    // leaves the removal already announced.
-                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
-
                     //Insert new
                     EntityDao<EntityRelation>.Insert(ctx, m_newRelation);
+
+                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
 
                     ctx.CommitTransaction();
 
@@ -81,6 +78,7 @@ namespace PELDEBEX.ServerCluster.Project
                 {
                     ctx.RollbackTransaction();
                     m_logger.Error("Failed to move project to entity!", e);
+                    m_project ??= new Entity.Project { Id = m_projectId };
 
                     var projectClientRecord = new ProjectClientRecord(m_project, ProjectMessageType.RemoveParticipant, new List<ProjectParticipant> { m_projectParticipant });
                     ProjectCommon.SendProjectMessage(projectClientRecord, m_project.OwnerId, "Failed to remove Project participants!");

@@ -56,7 +56,7 @@ namespace PELDEBEX.ServerCluster.Project
 
                     // Keyed by id, so a group returned twice is visited once.
                     var entityGroupIds = Client.ProjectOps.ReadBusinessEntityGroups(ctx, Project.Id)
-                                                        .ToDictionary(s => s.Id, s => s);
+                                                        .DistinctBy(s => s.Id).ToDictionary(s => s.Id, s => s);
 
                     var sharedToUsers = ProjectSharingOps.GetProjectSharedToUsers(ctx, Project.Id);
                     users.AddRange(sharedToUsers);

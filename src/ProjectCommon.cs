@@ -157,7 +157,7 @@ namespace PELDEBEX.ServerCluster.Project {
         return string.Format("Project '{0}' has been restored.",
           projectName);
       } else if (messageType == ProjectMessageType.AddRelation) {
-        return string.Format("Project '{0}' has been deleted.",
+        return string.Format("A relation has been added to project '{0}'.",
           projectName);
       } else if (messageType == ProjectMessageType.AddParticipant) {
         return string.Format("New Participant '{0}' has been added to project '{1}'.",
@@ -241,7 +241,7 @@ namespace PELDEBEX.ServerCluster.Project {
       } else if (messageType == ProjectMessageType.AddRelation) {
         return GenerateEmailBody(to,
           subject,
-          string.Format("The project {0} has been deleted..",
+          string.Format("A relation has been added to project {0}.",
           projectName)
           );
       } else if (messageType == ProjectMessageType.RemoveParticipant) {
@@ -288,7 +288,7 @@ namespace PELDEBEX.ServerCluster.Project {
           msg,
           eventArgs);
       } catch (Exception exp) {
-        Console.WriteLine(exp.Message);
+        m_logger.Error("Failed to send project message!", exp);
       }
     }
 

@@ -50,8 +50,6 @@ namespace PELDEBEX.ServerCluster.Project
                     users.AddRange(co_owners);
                     users.Add(Project.Project.OwnerId);
 
-                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
-
                     var user = UserOps.UserFromUserId(ctx, Project.Project.OwnerId, false);
                     // Owner name for the event log entries; a null user from the lookup throws and
                     // goes to the catch.
@@ -65,6 +63,7 @@ namespace PELDEBEX.ServerCluster.Project
                         StandardOps<EventLog>.Insert(ctx, eventLog);
                     }
 
+                    ProjectCommon.SendProjectMessage(projectClientRecord, users.ToArray());
                     // Committed last, so a later failure rolls back the update with its event-log
                     // rows.
                     ctx.CommitTransaction();

@@ -113,6 +113,42 @@ namespace PELDEBEX.ServerCluster.Project.Tests
         }
 
         [Fact]
+        public void DeleteProjectRefusedByTheDatabaseTellsTheOwner()
+        {
+            var project = NewProject("T-1");
+            Sql("CREATE TRIGGER KeepProject BEFORE DELETE ON Project BEGIN SELECT RAISE(ABORT, 'kept'); END");
+
+            var result = (RunReturnObj)new DeleteProject(project.Id, Owner).run();
+
+            Assert.False(result.Success);
+            Assert.Single(Column<Guid>("SELECT Id FROM Project"));
+            Assert.Equal(new[] { Owner }, To(Messages(MsgQueue).Single()));
+        }
+
+        [Fact]
+        public void MoveParticipantFromEntityOrProjectOfAnUnknownProjectFails()
+        {
+            var unknown = Guid.NewGuid();
+            var relation = new EntityRelation { Id = Guid.NewGuid(), ParentId = Guid.NewGuid(), ChildId = EntityA };
+
+            Assert.False(((RunReturnObj)new MoveParticipantFromEntity(unknown, Participant(unknown, EntityA), relation).run()).Success);
+            Assert.False(((RunReturnObj)new MoveParticipantFromProject(unknown, Participant(unknown, EntityA), relation).run()).Success);
+            Assert.Empty(Participants(unknown));
+        }
+
+        [Fact]
+        public void AddRelationMailTellsOfTheRelation()
+        {
+            var project = new Entity.Project { Name = "Bridge" };
+            using (var access = Access.NewAccess("PELDEBEXAdminTools"))
+                ProjectCommon.SendEmailToParticipants(access, new[] { Participant(project.Id, EntityA) }, ProjectMessageType.AddRelation, project, null);
+
+            var mail = Messages(EmailQueue).Single().GetProperty("MailMsg");
+            Assert.Equal("A relation has been added to project 'Bridge'.", mail.GetProperty("Subject").GetString());
+            Assert.Contains("A relation has been added to project Bridge.", mail.GetProperty("Body").GetString());
+        }
+
+        [Fact]
         public void MoveProjectWithoutGroupsTellsSharedUsers()
         {
             var project = NewProject("T-1");
