@@ -43,22 +43,22 @@ namespace PELDEBEX.ServerCluster.Project {
         ProjectParticipantOps.RemoveParticipant(access,
           this.ProjectParticipants);
         // # send the project notification
-        ProjectClientRecord projectClientRecord00 = new ProjectClientRecord(this.SourceProject,
+        ProjectClientRecord sourceRecord = new ProjectClientRecord(this.SourceProject,
           ProjectMessageType.RemoveParticipant,
           projectParticipants,
           this.ProjectParticipants);
         // @@ send message to owner and project shared
-        System.Collections.Generic.List<Guid> toUserIds00 = new System.Collections.Generic.List<Guid> {
+        List<Guid> sourceUserIds = new List<Guid> {
           this.SourceProject.OwnerId
         };
 
         if (this.SourceProject.ShareParticipants || this.SourceProject.AllowManageParticipants) {
           IList<Guid> projectShareUsers = ProjectSharingOps.GetProjectSharedToUsers(
             access, this.SourceProject.Id);
-          toUserIds00.AddRange(projectShareUsers);
+          sourceUserIds.AddRange(projectShareUsers);
         }
 
-        ProjectCommon.SendProjectMessage(projectClientRecord00, toUserIds00.ToArray());
+        ProjectCommon.SendProjectMessage(sourceRecord, sourceUserIds.ToArray());
 
         // # add the project participants to destination project
         foreach (ProjectParticipant p in this.ProjectParticipants) {
@@ -69,22 +69,22 @@ namespace PELDEBEX.ServerCluster.Project {
         // # send the project notification
         projectParticipants = ProjectParticipantOps.ReadProjectParticipants(access,
           this.DestProject.Id);
-        ProjectClientRecord projectClientRecord01 = new ProjectClientRecord(this.DestProject,
+        ProjectClientRecord destRecord = new ProjectClientRecord(this.DestProject,
           ProjectMessageType.AddParticipant,
           projectParticipants,
           this.ProjectParticipants);
         // @@ send message to owner and project shared
-        System.Collections.Generic.List<Guid> toUserIds01 = new System.Collections.Generic.List<Guid> {
+        List<Guid> destUserIds = new List<Guid> {
           this.DestProject.OwnerId
         };
 
         if (this.DestProject.ShareParticipants || this.DestProject.AllowManageParticipants) {
           IList<Guid> projectShareUsers = ProjectSharingOps.GetProjectSharedToUsers(
             access, this.DestProject.Id);
-          toUserIds01.AddRange(projectShareUsers);
+          destUserIds.AddRange(projectShareUsers);
         }
 
-        ProjectCommon.SendProjectMessage(projectClientRecord01, toUserIds01.ToArray());
+        ProjectCommon.SendProjectMessage(destRecord, destUserIds.ToArray());
         access.CommitTransaction();
         RunReturnObject.RunReturnObj runreturnObj = new RunReturnObject.RunReturnObj(true,
           "Project participants were moved successfully.");

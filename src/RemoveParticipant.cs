@@ -36,10 +36,10 @@ namespace PELDEBEX.ServerCluster.Project
                     var project = EntityDao<Entity.Project>.Read(ctx, ProjectParticipants[0].ProjectId);
                     // Read before removal so the message holds the list as it was, next to the
                     // removed ones.
-                    var oldParticipant = ProjectParticipantOps.ReadProjectParticipants(ctx, project.Id);
+                    var oldParticipants = ProjectParticipantOps.ReadProjectParticipants(ctx, project.Id);
                     ProjectParticipantOps.RemoveParticipant(ctx, ProjectParticipants);
 
-                    var projectClientRecord = new ProjectClientRecord(project, ProjectMessageType.RemoveParticipant, oldParticipant, ProjectParticipants);
+                    var projectClientRecord = new ProjectClientRecord(project, ProjectMessageType.RemoveParticipant, oldParticipants, ProjectParticipants);
 
                     var users = new List<Guid>();
                     users.Add(project.OwnerId);
