@@ -52,9 +52,7 @@ namespace PELDEBEX.ServerCluster.Project
             // The RunReturnObj from run is dropped here, so callers of these methods cannot see
             // success or failure.
             i.run();
-            ProjectLong returnValue = i.Project;
-
-            return returnValue;
+            return i.Project;
         }
 
         //Delete Project
